@@ -1,0 +1,6 @@
+namespace mellario;
+
+public class App : Application
+{
+	protected override Window CreateWindow(IActivationState? activationState) => new Window(new MainPage());
+}
