@@ -500,7 +500,7 @@ public partial class MainPage : ContentPage
 			}
 		}
 		using HttpClient client = new HttpClient();
-		using var request = new HttpRequestMessage(HttpMethod.Get, "https://quavodex.example/bluapi/blupathwstrm.aspx");
+		using var request = new HttpRequestMessage(HttpMethod.Get, Environment.GetEnvironmentVariable("BLUAPI_URL") ?? "https://quavodex.example/bluapi/blupathwstrm.aspx");
 		request.Headers.Add("unm", enm.Text);
 		request.Headers.Add("uph", eph.Text);
 		request.Headers.Add("func", func);
