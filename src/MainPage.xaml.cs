@@ -76,8 +76,8 @@ public partial class MainPage : ContentPage
 		vslogin.IsVisible = false;
 		lnetw.IsVisible = false;
 		svpdet.IsVisible = false;
-  // A reset puts the page size back to its starting value of 10 and clears the program list, so
-  // leaving a pathway forgets how many More presses were made.
+  // A reset (Home, Find Path) puts the page size back to its starting value of 10 and clears the
+  // program list, so it forgets how many More presses were made.
   if (svpreset){ clspager = pager; vslcls.Clear(); lnm.Focus(); }
 		// The add-pathway button only makes sense with an account, so it follows the sign-in flag
 		// on every view switch.
@@ -158,7 +158,7 @@ public partial class MainPage : ContentPage
 			{
 				var result = APICall("N|"+clspager.ToString());
 				if (result == null) { pbar.IsVisible = false; return false; }
-    hideall(true);
+    hideall(false);
 				
     lnetw.IsVisible = true;
     List<Prof>? tp = JsonSerializer.Deserialize<List<Prof>>((string)result);
@@ -337,7 +337,7 @@ public partial class MainPage : ContentPage
   // rows.
   var result = APICall("P|"+tp.pathwid.ToString() + "|"+selcred.ToString() + "|"+spick.SelectedItem?.ToString()+"|"+clspager.ToString());
   if (result == null) { return; }
-  hideall(true);
+  hideall(false); vslcls.Clear();
 
 		Pathw ppp = JsonSerializer.Deserialize<Pathw>((string)result);
 
@@ -432,8 +432,7 @@ public partial class MainPage : ContentPage
 	{
 		Button b = new Button();
 		b.Text = ljob.Text;
-		// Grows the page by 10 and clears the rendered list before reloading, since svp appends
-		// rows without clearing.
+		// Grows the page by 10 and clears the rendered list before reloading.
 		clspager += 10;
 		vslcls.Clear();
 		pathwbutton(b, e);
