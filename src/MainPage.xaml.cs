@@ -237,6 +237,7 @@ public partial class MainPage : ContentPage
        b2.TextColor = Colors.White;
        b2.Margin = 1;
        fl2.Add(b2);
+       pcache.Add(k);
       }
       gh.Add(fl2);
 
