@@ -97,6 +97,7 @@ public partial class MainPage : ContentPage
 		// can render before the blocking API call runs.
 		Dispatcher.StartTimer(TimeSpan.FromTicks(500), () =>
 		{
+			lNoNet.IsVisible = false;
 			var result = APICall("H");
 			// Any non-null response marks the user signed in; the flag is never reset here, so a
 			// later failed call keeps it true and lands in the early return that only hides the
@@ -134,7 +135,8 @@ public partial class MainPage : ContentPage
     pcache.Clear();
     pcache = tp.pathws;
 			}
-			else
+			// A refused sign-in keeps the Network Unavailable view that APICall put up.
+			else if (!lNoNet.IsVisible)
 			{
 				hideall(false); vslogin.IsVisible = true;
 			}
