@@ -50,10 +50,11 @@ public sealed class Api
 				var path = Find(long.Parse(f[1]));
 				if (path == null)
 					return Results.NotFound();
-				var cred = Data.credentials[int.Parse(f[2])];
+				var code = int.Parse(f[2]);
+				var cred = Data.credentials[code];
 				return Results.Json(path with
 				{
-					cls = Data.courses.Where(c => c.path == path.pathwid && c.cred == int.Parse(f[2]) && c.state == f[3]).Take(int.Parse(f[4]))
+					cls = Data.courses.Where(c => c.path == path.pathwid && c.cred == code && c.state == f[3]).Take(int.Parse(f[4]))
 						.Select(c => new Cl(cred.name, c.name, cred.color, c.state, c.inst, c.url)).ToList()
 				});
 			case not ("H" or "N" or "SP" or "AP"):

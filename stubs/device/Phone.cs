@@ -71,8 +71,8 @@ public sealed class Phone
 	{
 		var words = command.Split(' ', 2);
 		var rest = words.ElementAtOrDefault(1) ?? "";
-		var name = rest.Split('=', 2)[0];
-		var value = rest.Split('=', 2).ElementAtOrDefault(1) ?? "";
+		var pair = rest.Split('=', 2);
+		var (name, value) = (pair[0], pair.ElementAtOrDefault(1) ?? "");
 		var shown = Visible(Window.Page!).ToList();
 		switch (words[0])
 		{
