@@ -73,7 +73,7 @@ public sealed class Phone
 		var rest = words.ElementAtOrDefault(1) ?? "";
 		var pair = rest.Split('=', 2);
 		var (name, value) = (pair[0], pair.ElementAtOrDefault(1) ?? "");
-		var shown = Visible(Window.Page!).ToList();
+		var shown = Visible(Page).ToList();
 		switch (words[0])
 		{
 			case "tap" when shown.OfType<Button>().FirstOrDefault(b => b.Text == rest) is Button b:
@@ -93,7 +93,7 @@ public sealed class Phone
 	}
 
 	/// <summary>The visible screen as text: labels, [buttons], entries and pickers, in page order.</summary>
-	public string Screen() => string.Join("\n", Visible(Window.Page!).Select(v => v switch
+	public string Screen() => string.Join("\n", Visible(Page).Select(v => v switch
 	{
 		Label l => l.Text,
 		Button b => $"[{b.Text}]",
