@@ -272,6 +272,7 @@ public partial class MainPage : ContentPage
 		FlexLayout f = (FlexLayout)((Button)sender).Parent;
 		Label i = (Label)f.Children[3];
 		var updateresult = APICall("SP|" + i.Text);
+		if (updateresult == null) { return; }
   await DisplayAlert("New Project!", "New Project created at quavodex.example. Sign In at quavodex.example to continue the project.", "OK");
   await Browser.OpenAsync("http://quavodex.example", BrowserLaunchMode.SystemPreferred);
  }
@@ -339,7 +340,7 @@ public partial class MainPage : ContentPage
   // press of More. The row count grows by 10 per press and is sent so the server can return enough
   // rows.
   var result = APICall("P|"+tp.pathwid.ToString() + "|"+selcred.ToString() + "|"+spick.SelectedItem?.ToString()+"|"+clspager.ToString());
-  if (result == null) { return; }
+  if (result == null) { pbar.IsVisible = false; return; }
   hideall(false); vslcls.Clear();
 
 		Pathw ppp = JsonSerializer.Deserialize<Pathw>((string)result);
@@ -447,7 +448,7 @@ public partial class MainPage : ContentPage
 		{
 			fpaths.Clear();
     var result = APICall("F|" + fent.Text);
-   if (result == null) { return false; }
+   if (result == null) { pbar.IsVisible = false; return false; }
 
    List<Pathw>? tp = JsonSerializer.Deserialize<List<Pathw>>(result);
 

@@ -158,6 +158,9 @@ public sealed class Jobs : IDisposable
 		Do("tap Network", "tap Project");
 		Assert.Equal([new Project("A100", "A102")], api.Projects);
 		Assert.Equal(["alert: New Project!: New Project created at quavodex.example. Sign In at quavodex.example to continue the project. [OK]", "browser: http://quavodex.example"], phone.Said);
+		api.Web.StopAsync().Wait();
+		Assert.Contains("Network Unavailable", Do("tap Project"));
+		Assert.Equal(2, phone.Said.Count);
 	}
 
 	[Fact]
