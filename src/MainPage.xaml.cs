@@ -163,7 +163,7 @@ public partial class MainPage : ContentPage
     hideall(false);
 				
     lnetw.IsVisible = true;
-    List<Prof>? tp = JsonSerializer.Deserialize<List<Prof>>((string)result);
+    List<Prof>? tp = JsonSerializer.Deserialize<List<Prof>>(result);
     gh.Clear();
     int cntr = 0;
     foreach(Prof i in tp)
@@ -343,7 +343,7 @@ public partial class MainPage : ContentPage
   if (result == null) { pbar.IsVisible = false; return; }
   hideall(false); vslcls.Clear();
 
-		Pathw ppp = JsonSerializer.Deserialize<Pathw>((string)result);
+		Pathw ppp = JsonSerializer.Deserialize<Pathw>(result);
 
 		clcache = ppp.cls;
 
@@ -437,7 +437,7 @@ public partial class MainPage : ContentPage
 		Button b = new Button();
 		b.Text = ljob.Text;
 		// Grows the page by 10 and clears the rendered list before reloading.
-		clspager += 10;
+		clspager += pager;
 		vslcls.Clear();
 		pathwbutton(b, e);
 	}
@@ -481,7 +481,7 @@ public partial class MainPage : ContentPage
 		Dispatcher.StartTimer(TimeSpan.FromTicks(500), () =>
 		{
 			Pathw tp = Findpathw(pcache, ljob.Text);
-			var updateresult = APICall("AP|"+tp.pathwid.ToString());
+			APICall("AP|"+tp.pathwid.ToString());
 			pbar.IsVisible = false;
 			return false;
 		});
@@ -509,8 +509,8 @@ public partial class MainPage : ContentPage
 		request.Headers.Add("func", func);
   try
   {
-   // Blocks the calling thread until the response arrives; every caller runs this from a
-   // dispatcher timer callback, so the page stays frozen for the whole request. Any failure or
+   // Blocks the calling thread until the response arrives; every caller but netw_prj runs this
+   // from a dispatcher timer callback, so the page stays frozen for the whole request. Any failure or
    // non-success status swaps the view to the network-unavailable panel and returns null.
    HttpResponseMessage resp = client.SendAsync(request).Result;
    if (resp.IsSuccessStatusCode)
@@ -524,7 +524,7 @@ public partial class MainPage : ContentPage
 	}
 	private void nmore(object sender, EventArgs e)
 	{
-		clspager += 10;
+		clspager += pager;
 		gh.Clear();
 		netw(sender, e);
 	}
